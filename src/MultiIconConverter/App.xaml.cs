@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MultiIconConverter
+{
+    public partial class App : Application
+    {
+    }
+}
