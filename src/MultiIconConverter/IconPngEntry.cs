@@ -1,0 +1,3 @@
+namespace MultiIconConverter;
+
+public sealed record IconPngEntry(int Size, byte[] PngData);
